@@ -133,36 +133,38 @@ namespace SelveVik
     {
       try
       {
-        var objMc =
-          new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled='TRUE'");
-        var objMoc = objMc.Get();
-        foreach (var o in objMoc)
+        using (var objMc =
+          new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled='TRUE'"))
+        using (var objMoc = objMc.Get())
         {
-          // Only the first adapter that passes the description filter and reports a MAC is used,
-          // so the result follows WMI enumeration order.
-          var objMo = (ManagementObject) o;
-          try
+          foreach (var o in objMoc)
           {
-            // skip VM or filter drivers that don't use a real MAC address
-            if (objMo["Description"] != null)
+            // Only the first adapter that passes the description filter and reports a MAC is used,
+            // so the result follows WMI enumeration order.
+            var objMo = (ManagementObject) o;
+            try
             {
-              var sDesc = objMo["Description"].ToString().ToLower();
-              if (sDesc.Contains("virtual") || sDesc.Contains("magtek"))
+              // skip VM or filter drivers that don't use a real MAC address
+              if (objMo["Description"] != null)
               {
-                continue;
+                var sDesc = objMo["Description"].ToString().ToLower();
+                if (sDesc.Contains("virtual") || sDesc.Contains("magtek"))
+                {
+                  continue;
+                }
+              }
+
+              if (objMo["MacAddress"] != null)
+              {
+                // A MAC such as 00:1A:2B:3C:4D:5E becomes the 12-character 001A2B3C4D5E.
+                var sMac = objMo["MacAddress"].ToString().Replace(":", "");
+                return sMac;
               }
             }
-
-            if (objMo["MacAddress"] != null)
+            catch
             {
-              // A MAC such as 00:1A:2B:3C:4D:5E becomes the 12-character 001A2B3C4D5E.
-              var sMac = objMo["MacAddress"].ToString().Replace(":", "");
-              return sMac;
+              // make sure we dont exit out
             }
-          }
-          catch
-          {
-            // make sure we dont exit out
           }
         }
       }

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace System.Management
 {
-  public class ManagementObjectSearcher
+  public class ManagementObjectSearcher : IDisposable
   {
     private readonly string query;
 
@@ -36,9 +36,13 @@ namespace System.Management
 
       return new ManagementObjectCollection(adapters.ToList());
     }
+
+    public void Dispose()
+    {
+    }
   }
 
-  public class ManagementObjectCollection : IEnumerable
+  public class ManagementObjectCollection : IEnumerable, IDisposable
   {
     private readonly List<ManagementObject> objects;
 
@@ -50,6 +54,10 @@ namespace System.Management
     public IEnumerator GetEnumerator()
     {
       return objects.GetEnumerator();
+    }
+
+    public void Dispose()
+    {
     }
   }
 
