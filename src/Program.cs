@@ -12,9 +12,9 @@ namespace SelveVik
     {
       // Either identifier falls back to a random value, so two runs on one machine can store
       // different values.
-      var ws = GetWindowsProductKey();
+      var product = GetWindowsProductKey();
       var mac = WMIGetMACAddress();
-      if (!CreateValues(ws, mac))
+      if (!CreateValues(product, mac))
       {
         Console.WriteLine();
         Console.WriteLine("Unable to add values!  This step failed!");
@@ -36,19 +36,19 @@ namespace SelveVik
         var lmRegKey = Registry.LocalMachine;
         // Writing under LocalMachine normally needs administrator rights; without them this throws
         // and the outer catch makes the method return false.
-        var si = lmRegKey.CreateSubKey(@"SOFTWARE\QuavaTec");
-        if (si != null)
+        var companyKey = lmRegKey.CreateSubKey(@"SOFTWARE\QuavaTec");
+        if (companyKey != null)
         {
-          var keyValue = si.CreateSubKey(@"2PartAuth");
-          if (keyValue != null)
+          var authKey = companyKey.CreateSubKey(@"2PartAuth");
+          if (authKey != null)
           {
-            keyValue.SetValue("Part1", product, RegistryValueKind.String);
-            keyValue.SetValue("Part2", mac, RegistryValueKind.String);
-            keyValue.Close();
+            authKey.SetValue("Part1", product, RegistryValueKind.String);
+            authKey.SetValue("Part2", mac, RegistryValueKind.String);
+            authKey.Close();
             bReturn = true;
           }
 
-          si.Close();
+          companyKey.Close();
         }
 
         // 64 bit systems get the value store in a different location as well
@@ -56,21 +56,21 @@ namespace SelveVik
         {
           // CreateSubKey may throw here without access to this path; the inner catch keeps that
           // from discarding the result of the first write.
-          si = lmRegKey.CreateSubKey(@"SOFTWARE\Wow6432Node\QuavaTec");
-          if (si != null)
+          companyKey = lmRegKey.CreateSubKey(@"SOFTWARE\Wow6432Node\QuavaTec");
+          if (companyKey != null)
           {
-            var keyValue1 = si.CreateSubKey(@"2PartAuth");
-            if (keyValue1 != null)
+            var authKey = companyKey.CreateSubKey(@"2PartAuth");
+            if (authKey != null)
             {
-              keyValue1.SetValue("Part1", product, RegistryValueKind.String);
-              keyValue1.SetValue("Part2", mac, RegistryValueKind.String);
-              keyValue1.Close();
+              authKey.SetValue("Part1", product, RegistryValueKind.String);
+              authKey.SetValue("Part2", mac, RegistryValueKind.String);
+              authKey.Close();
               // Success from either location sets the result to true, so the method reports
               // failure only when neither key could be written.
               bReturn = true;
             }
 
-            si.Close();
+            companyKey.Close();
           }
         }
         catch (Exception)
@@ -93,23 +93,23 @@ namespace SelveVik
       try
       {
         var lmRegKey = Registry.LocalMachine;
-        var si = lmRegKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion");
+        var versionKey = lmRegKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion");
         string strProductCode = null;
-        if (si != null)
+        if (versionKey != null)
         {
           // A non-string ProductId would make this cast throw, which ends in the generated
           // fallback value.
-          strProductCode = (string) si.GetValue("ProductId");
-          si.Close();
+          strProductCode = (string) versionKey.GetValue("ProductId");
+          versionKey.Close();
           // The second location is read only when the first key exists but has no usable value.
           if (String.IsNullOrEmpty(strProductCode))
           {
             // some systems are different then othes
-            si = lmRegKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
-            if (si != null)
+            versionKey = lmRegKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            if (versionKey != null)
             {
-              strProductCode = (string) si.GetValue("ProductId");
-              si.Close();
+              strProductCode = (string) versionKey.GetValue("ProductId");
+              versionKey.Close();
             }
           }
         }
