@@ -137,11 +137,10 @@ namespace SelveVik
           new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled='TRUE'"))
         using (var objMoc = objMc.Get())
         {
-          foreach (var o in objMoc)
+          foreach (ManagementObject objMo in objMoc)
           {
             // Only the first adapter that passes the description filter and reports a MAC is used,
             // so the result follows WMI enumeration order.
-            var objMo = (ManagementObject) o;
             try
             {
               // skip VM or filter drivers that don't use a real MAC address
@@ -157,8 +156,7 @@ namespace SelveVik
               if (objMo["MacAddress"] != null)
               {
                 // A MAC such as 00:1A:2B:3C:4D:5E becomes the 12-character 001A2B3C4D5E.
-                var sMac = objMo["MacAddress"].ToString().Replace(":", "");
-                return sMac;
+                return objMo["MacAddress"].ToString().Replace(":", "");
               }
             }
             catch
